@@ -110,7 +110,7 @@ namespace DorvoLin.Launcher
             string app = Program.PastaApp;
             foreach (var f in Directory.GetFiles(raiz, "*", SearchOption.AllDirectories))
             {
-                string rel = f.Substring(raiz.Length).TrimStart('\\');
+                string rel = f.Substring(raiz.Length).TrimStart('\\', '/');
                 // servidor.txt é da máquina, não do pacote
                 if (rel.Equals("servidor.txt", StringComparison.OrdinalIgnoreCase)) continue;
                 string alvo = Path.Combine(app, rel);
