@@ -20,67 +20,74 @@ namespace DorvoLin.Servidor
         {
             int porta = int.Parse(args[0]);
             string pasta = Path.GetFullPath(args[1]);
-            foreach (int p in new[] { 4396, 4397 })
-            {
-                var escuta = new TcpListener(IPAddress.Loopback, p);
-                escuta.Start();
-                new Thread(() => Eco(escuta)) { IsBackground = true }.Start();
-            }
-            var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + porta + "/");
-            http.Start();
+            Escutar(4396, Eco);
+            Escutar(4397, Eco);
+            Thread http = Escutar(porta, c => Responder(c, pasta));
             Console.WriteLine("servidor http://127.0.0.1:" + porta + " pasta " + pasta);
-            while (true)
-            {
-                HttpListenerContext c = http.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Responder(c, pasta));
-            }
+            http.Join();
         }
 
-        static void Responder(HttpListenerContext c, string pasta)
+        /* Cada conexão na sua thread. */
+        static Thread Escutar(int porta, Action<TcpClient> atender)
         {
-            try
+            var escuta = new TcpListener(IPAddress.Loopback, porta);
+            escuta.Start();
+            var t = new Thread(() =>
             {
-                HttpListenerRequest r = c.Request;
-                if (r.HttpMethod == "POST" && r.Url.AbsolutePath == "/mobile-app-log.php")
+                while (true)
                 {
-                    var f = HttpUtility.ParseQueryString(new StreamReader(r.InputStream, Encoding.UTF8).ReadToEnd());
-                    Console.WriteLine("user=" + f["user"] + " server=" + f["server"] + " step=" + f["step"] + " detail=" + f["detail"]);
+                    TcpClient c = escuta.AcceptTcpClient();
+                    new Thread(() => { using (c) try { atender(c); } catch (IOException) { } }) { IsBackground = true }.Start();
                 }
-                else
-                {
-                    string arq = Path.GetFullPath(Path.Combine(pasta, Uri.UnescapeDataString(r.Url.AbsolutePath).TrimStart('/')));
-                    if (r.HttpMethod == "GET" && arq.StartsWith(pasta) && File.Exists(arq))
-                    {
-                        byte[] b = File.ReadAllBytes(arq);
-                        c.Response.ContentLength64 = b.Length;
-                        c.Response.OutputStream.Write(b, 0, b.Length);
-                    }
-                    else c.Response.StatusCode = 404;
-                }
-                c.Response.Close();
-            }
-            catch (Exception e) { Console.WriteLine("erro " + e.Message); }
+            }) { IsBackground = true };
+            t.Start();
+            return t;
         }
 
-        static void Eco(TcpListener escuta)
+        /* Uma requisição HTTP por conexão, qualquer que seja o Host. */
+        static void Responder(TcpClient c, string pasta)
         {
-            while (true)
+            NetworkStream s = c.GetStream();
+            var cab = new StringBuilder();
+            while (!cab.ToString().EndsWith("\r\n\r\n"))
             {
-                TcpClient c = escuta.AcceptTcpClient();
-                new Thread(() =>
-                {
-                    using (c)
-                    try
-                    {
-                        NetworkStream s = c.GetStream();
-                        var b = new byte[65536];
-                        int n;
-                        while ((n = s.Read(b, 0, b.Length)) > 0) s.Write(b, 0, n);
-                    }
-                    catch (IOException) { }
-                }) { IsBackground = true }.Start();
+                int b = s.ReadByte();
+                if (b < 0) return;
+                cab.Append((char)b);
             }
+            string[] linhas = cab.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
+            string[] req = linhas[0].Split(' ');
+            string caminho = Uri.UnescapeDataString(req[1].Split('?')[0]);
+            int tamanho = 0;
+            foreach (string l in linhas)
+                if (l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) tamanho = int.Parse(l.Substring(15).Trim());
+            var corpo = new byte[tamanho];
+            for (int lido = 0, n; lido < tamanho && (n = s.Read(corpo, lido, tamanho - lido)) > 0; lido += n) { }
+
+            string estado = "200 OK";
+            byte[] resposta = new byte[0];
+            if (req[0] == "POST" && caminho == "/mobile-app-log.php")
+            {
+                var f = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(corpo));
+                Console.WriteLine("user=" + f["user"] + " server=" + f["server"] + " step=" + f["step"] + " detail=" + f["detail"]);
+            }
+            else
+            {
+                string arq = Path.GetFullPath(Path.Combine(pasta, caminho.TrimStart('/')));
+                if (req[0] == "GET" && arq.StartsWith(pasta) && File.Exists(arq)) resposta = File.ReadAllBytes(arq);
+                else estado = "404 Not Found";
+            }
+            byte[] h = Encoding.ASCII.GetBytes("HTTP/1.1 " + estado + "\r\nContent-Length: " + resposta.Length + "\r\nConnection: close\r\n\r\n");
+            s.Write(h, 0, h.Length);
+            s.Write(resposta, 0, resposta.Length);
+        }
+
+        static void Eco(TcpClient c)
+        {
+            NetworkStream s = c.GetStream();
+            var b = new byte[65536];
+            int n;
+            while ((n = s.Read(b, 0, b.Length)) > 0) s.Write(b, 0, n);
         }
     }
 }
