@@ -119,11 +119,12 @@ namespace DorvoLin
         /// </summary>
         void Atender(TcpClient c)
         {
+            NetworkStream s = null;
             using (c)
             try
             {
                 c.NoDelay = true;
-                var s = c.GetStream();
+                s = c.GetStream();
                 var linha = new StringBuilder();
                 var buf = new byte[256];
                 bool primeira = true;
@@ -162,7 +163,13 @@ namespace DorvoLin
             catch (IOException) { }
             catch (ObjectDisposedException) { }
             catch (SocketException) { }
-            finally { Executar(() => { jogoApertado = false; Atualizar(); }); }
+            finally
+            {
+                // a conexão que outra tomou não apaga a fala da nova
+                bool atual;
+                lock (trava) { atual = jogo == null || jogo == s; }
+                if (atual) Executar(() => { jogoApertado = false; Atualizar(); });
+            }
         }
 
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();

@@ -72,56 +72,61 @@ namespace DorvoLin.Launcher
             string tmp = Path.Combine(Path.GetTempPath(), "DorvoLin-PC-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(tmp);
             string zip = Path.Combine(tmp, "pacote.zip");
+            string app = Program.PastaApp;
 
-            using (var resp = await Http.GetAsync(servidor + info.Zip + "?v=" + Uri.EscapeDataString(info.Versao),
-                HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+            // o que falhar no caminho não deixa o pacote baixado no temp
+            try
             {
-                resp.EnsureSuccessStatusCode();
-                long total = resp.Content.Headers.ContentLength ?? info.Tamanho, lido = 0;
-                using (var fluxo = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (var saida = File.Create(zip))
+                using (var resp = await Http.GetAsync(servidor + info.Zip + "?v=" + Uri.EscapeDataString(info.Versao),
+                    HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                 {
-                    var b = new byte[81920]; int n, ultimo = -1;
-                    while ((n = await fluxo.ReadAsync(b, 0, b.Length).ConfigureAwait(false)) > 0)
+                    resp.EnsureSuccessStatusCode();
+                    long total = resp.Content.Headers.ContentLength ?? info.Tamanho, lido = 0;
+                    using (var fluxo = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    using (var saida = File.Create(zip))
                     {
-                        saida.Write(b, 0, n); lido += n;
-                        int pct = total > 0 ? (int)(lido * 100 / total) : 0;
-                        if (pct != ultimo) { ultimo = pct; progresso(pct); }
+                        var b = new byte[81920]; int n, ultimo = -1;
+                        while ((n = await fluxo.ReadAsync(b, 0, b.Length).ConfigureAwait(false)) > 0)
+                        {
+                            saida.Write(b, 0, n); lido += n;
+                            int pct = total > 0 ? (int)(lido * 100 / total) : 0;
+                            if (pct != ultimo) { ultimo = pct; progresso(pct); }
+                        }
                     }
                 }
-            }
 
-            using (var sha = SHA256.Create())
-            using (var fs = File.OpenRead(zip))
-            {
-                var h = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
-                if (h != info.Sha256) throw new InvalidDataException("SHA-256 diferente (" + h + ")");
-            }
-
-            string novo = Path.Combine(tmp, "novo");
-            ZipFile.ExtractToDirectory(zip, novo);
-            // o zip pode ter uma pasta na raiz
-            string raiz = File.Exists(Path.Combine(novo, "DorvoLin.exe")) ? novo : null;
-            if (raiz == null)
-                foreach (var d in Directory.GetDirectories(novo))
-                    if (File.Exists(Path.Combine(d, "DorvoLin.exe"))) { raiz = d; break; }
-            if (raiz == null) throw new InvalidDataException("pacote sem DorvoLin.exe");
-
-            string app = Program.PastaApp;
-            foreach (var f in Directory.GetFiles(raiz, "*", SearchOption.AllDirectories))
-            {
-                string rel = f.Substring(raiz.Length).TrimStart('\\', '/');
-                // servidor.txt é da máquina, não do pacote
-                if (rel.Equals("servidor.txt", StringComparison.OrdinalIgnoreCase)) continue;
-                string alvo = Path.Combine(app, rel);
-                Directory.CreateDirectory(Path.GetDirectoryName(alvo));
-                if (File.Exists(alvo))
+                using (var sha = SHA256.Create())
+                using (var fs = File.OpenRead(zip))
                 {
-                    try { File.Delete(alvo); }
-                    catch { File.Move(alvo, alvo + "." + DateTime.Now.Ticks + ".old"); }
+                    var h = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "");
+                    if (h != info.Sha256) throw new InvalidDataException("SHA-256 diferente (" + h + ")");
                 }
-                File.Copy(f, alvo);
+
+                string novo = Path.Combine(tmp, "novo");
+                ZipFile.ExtractToDirectory(zip, novo);
+                // o zip pode ter uma pasta na raiz
+                string raiz = File.Exists(Path.Combine(novo, "DorvoLin.exe")) ? novo : null;
+                if (raiz == null)
+                    foreach (var d in Directory.GetDirectories(novo))
+                        if (File.Exists(Path.Combine(d, "DorvoLin.exe"))) { raiz = d; break; }
+                if (raiz == null) throw new InvalidDataException("pacote sem DorvoLin.exe");
+
+                foreach (var f in Directory.GetFiles(raiz, "*", SearchOption.AllDirectories))
+                {
+                    string rel = f.Substring(raiz.Length).TrimStart('\\', '/');
+                    // servidor.txt é da máquina, não do pacote
+                    if (rel.Equals("servidor.txt", StringComparison.OrdinalIgnoreCase)) continue;
+                    string alvo = Path.Combine(app, rel);
+                    Directory.CreateDirectory(Path.GetDirectoryName(alvo));
+                    if (File.Exists(alvo))
+                    {
+                        try { File.Delete(alvo); }
+                        catch { File.Move(alvo, alvo + "." + DateTime.Now.Ticks + ".old"); }
+                    }
+                    File.Copy(f, alvo);
+                }
             }
+            catch { try { Directory.Delete(tmp, true); } catch { } throw; }
             Log.Gravar("ATUALIZACAO_PC_OK " + info.Versao);
             try { Directory.Delete(tmp, true); } catch { }
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
