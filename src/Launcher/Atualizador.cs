@@ -34,14 +34,14 @@ namespace DorvoLin.Launcher
             var m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(txt);
             var i = new Info
             {
-                Versao = cr("version"), Zip = cr("zip"),
-                Sha256 = cr("sha256").ToUpperInvariant(), Mensagem = cr("message"),
+                Versao = campo("version"), Zip = campo("zip"),
+                Sha256 = campo("sha256").ToUpperInvariant(), Mensagem = campo("message"),
             };
-            long.TryParse(cr("size"), out i.Tamanho);
+            long.TryParse(campo("size"), out i.Tamanho);
             if (i.Versao == "") throw new InvalidDataException("launcher.json sem version");
             return i;
 
-            string cr(string k) { return m.TryGetValue(k, out var v) && v != null ? Convert.ToString(v) : ""; }
+            string campo(string k) { return m.TryGetValue(k, out var v) && v != null ? Convert.ToString(v) : ""; }
         }
 
         /// <summary>Compara parte a parte como números; parte ausente ou inválida vale 0.</summary>

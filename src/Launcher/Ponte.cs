@@ -79,9 +79,9 @@ namespace DorvoLin.Launcher
                 int porta;
                 // A wrong token, part count or non-numeric port gives -1, which is never in
                 // PortasJogo, so all of these end in the same 403.
-                int gpPorta = (caminho.Length == 4 && caminho[1] == token && int.TryParse(caminho[3], out porta))
+                int portaJogo = (caminho.Length == 4 && caminho[1] == token && int.TryParse(caminho[3], out porta))
                     ? porta : -1;
-                if (chave == null || Array.IndexOf(PortasJogo, gpPorta) < 0)
+                if (chave == null || Array.IndexOf(PortasJogo, portaJogo) < 0)
                 {
                     Escrever(ns, "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n");
                     return;
@@ -90,7 +90,7 @@ namespace DorvoLin.Launcher
                 jogo = new TcpClient { NoDelay = true };
                 // The upstream connection is made before the 101 reply, so a failed connect throws
                 // into the catch and the browser never sees a completed handshake.
-                jogo.Connect(caminho[2], gpPorta);
+                jogo.Connect(caminho[2], portaJogo);
 
                 using (SHA1 sha = SHA1.Create())
                 {

@@ -209,12 +209,12 @@ namespace DorvoLin.Launcher
                 else if (a.Equals("--local", StringComparison.OrdinalIgnoreCase))
                     forcado = "http://dorvolin.local:8777";
             }
-            string arqASedo = Path.Combine(PastaApp, "servidor.txt");
+            string arqServidor = Path.Combine(PastaApp, "servidor.txt");
             // servidor.txt is read only when no argument forced a server. Its first line that is
             // not blank and not a "#" comment is used.
-            if (forcado == null && File.Exists(arqASedo))
+            if (forcado == null && File.Exists(arqServidor))
                 forcado = System.Linq.Enumerable.FirstOrDefault(
-                    System.Linq.Enumerable.Select(File.ReadAllLines(arqASedo), l => l.Trim()),
+                    System.Linq.Enumerable.Select(File.ReadAllLines(arqServidor), l => l.Trim()),
                     l => l.Length > 0 && !l.StartsWith("#"));
             if (string.IsNullOrEmpty(forcado)) return ServidorPadrao;
 
