@@ -22,7 +22,7 @@ namespace DorvoLin.Launcher
         private static HttpClient CriarCliente()
         {
             var c = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-            c.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "DorvoLinPC/" + "2.4.7");
+            c.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "DorvoLinPC/" + Program.Versao);
             return c;
         }
 
@@ -41,7 +41,7 @@ namespace DorvoLin.Launcher
         {
             var d = new Dictionary<string, object>
             {
-                { "e", etapa }, { "p", "pc" }, { "s", Sessao }, { "v", "2.4.7" },
+                { "e", etapa }, { "p", "pc" }, { "s", Sessao }, { "v", Program.Versao },
                 { "t", (int)(DateTime.Now - Inicio).TotalSeconds }, { "x", Curto(extra, 300) },
             };
             return Postar("entrada", new JavaScriptSerializer().Serialize(d));
@@ -128,7 +128,7 @@ namespace DorvoLin.Launcher
             catch { }
             return new Dictionary<string, object>
             {
-                { "p", "pc" }, { "exata", 1 }, { "s", Sessao }, { "versao", "2.4.7" },
+                { "p", "pc" }, { "exata", 1 }, { "s", Sessao }, { "versao", Program.Versao },
                 { "so", Curto(so, 120) }, { "gpu", Curto(gpu, 160) }, { "driver", Curto(driver, 40) },
                 { "cpu", Curto(cpu, 80) }, { "x64", Environment.Is64BitOperatingSystem },
                 { "nucleos", Environment.ProcessorCount }, { "ram_gb", Math.Round(MemoriaGb(), 1) },

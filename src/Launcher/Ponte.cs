@@ -103,10 +103,9 @@ namespace DorvoLin.Launcher
 
                 NetworkStream js = jogo.GetStream();
                 object trava = new object();
-                TcpClient jog = jogo;
                 // Both directions write frames to ns, so the return thread and the pong reply
                 // share trava to keep frames from interleaving.
-                new Thread(() => DoJogo(js, ns, trava, navegador, jog)) { IsBackground = true, Name = "ponte-retorno" }.Start();
+                new Thread(() => DoJogo(js, ns, trava, navegador, jogo)) { IsBackground = true, Name = "ponte-retorno" }.Start();
                 DoNavegador(ns, js, trava);
             }
             catch (Exception e) { Log.Gravar("ponte " + e.Message); }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace DorvoLin.Launcher
@@ -213,9 +214,8 @@ namespace DorvoLin.Launcher
             // servidor.txt is read only when no argument forced a server. Its first line that is
             // not blank and not a "#" comment is used.
             if (forcado == null && File.Exists(arqServidor))
-                forcado = System.Linq.Enumerable.FirstOrDefault(
-                    System.Linq.Enumerable.Select(File.ReadAllLines(arqServidor), l => l.Trim()),
-                    l => l.Length > 0 && !l.StartsWith("#"));
+                forcado = File.ReadAllLines(arqServidor).Select(l => l.Trim())
+                    .FirstOrDefault(l => l.Length > 0 && !l.StartsWith("#"));
             if (string.IsNullOrEmpty(forcado)) return ServidorPadrao;
 
             /* Só o que bate com http(s)://host é aceito. Qualquer lixo de
